@@ -86,6 +86,7 @@ namespace PuzzleSolver
 			_pieceInfo = new PieceInfo(this);
 			_puzzleInfo = new PuzzleInfo(this);
 			_puzzleInfoFilter = new PuzzleInfoFilter(this);
+			_puzzleInfo.LoadDefaultPuzzle();
 			_pieceInfo.Show();
 			_puzzleInfo.Show();
 			_puzzleInfoFilter.Show();
@@ -93,7 +94,6 @@ namespace PuzzleSolver
 			InitializeComponent();
 
 
-			_puzzleInfo.LoadDefaultPuzzle();
 
 			for ( int i = 1; i <= 10; i++ )
 			{
@@ -554,13 +554,13 @@ namespace PuzzleSolver
 				this.searchPieceFilename = fileList.GetValue(0).ToString();
 				bmpSearchPieceOriginal = new System.Drawing.Bitmap(searchPieceFilename);
 
-				Bitmap puzzleBitmap = (Bitmap) bmpSearchPieceOriginal;
-				this.pbSearchPieceOriginal.Image = this.DrawPieceMargins(puzzleBitmap);
-
 				if ( this.chbResetMargins.Checked )
 				{
 					this.ResetMargins();
 				}
+
+				Bitmap puzzleBitmap = (Bitmap) bmpSearchPieceOriginal;
+				this.pbSearchPieceOriginal.Image = this.DrawPieceMargins(puzzleBitmap);
 
 				this.ClipSearchPiece();
 

@@ -192,7 +192,7 @@ namespace PuzzleSolver
             // If the puzzle has been solved, we don't care about tones or
             // mathches any more :-(
 
-            if (_found != PieceFoundStatus.NotFound)
+            if (_found != PieceFoundStatus.False)
             {
                 return;
             }

@@ -360,7 +360,7 @@ namespace PuzzleSolver
 
                     Graphics g = Graphics.FromImage(ret);
                     g.RotateTransform(rotation * 90);
-                    g.DrawImage(temp, 0, -height);
+                    g.DrawImage(temp, 0, -width);
                 }
 
                 // Save it for future usage
