@@ -94,7 +94,6 @@ namespace PuzzleSolver
 			InitializeComponent();
 
 
-
 			for ( int i = 1; i <= 10; i++ )
 			{
 				cboSubdivisions.Items.Add(i);
