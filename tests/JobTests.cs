@@ -33,10 +33,17 @@ namespace PuzzleSolver.Tests
 			Assert.Equal(photo.GetPixel(clip.Left + 50, clip.Top + 60).ToArgb(), clipped.GetPixel(50, 60).ToArgb());
 		}
 
-		static Piece PieceAt(PuzzleInfo puzzleInfo, MouseButtons button, int col, int row, string evt = "MouseDown")
+		/// <summary>Where a point inside the top left quarter of piece (col, row) is shown in the puzzle window.</summary>
+		static Point OnScreen(PuzzleInfo puzzleInfo, int col, int row)
 		{
 			float scale = (float)puzzleInfo.pbPuzzleImage.Width / puzzleInfo.Puzzle.Bitmap.Width;
-			Mouse(puzzleInfo.pbPuzzleImage, evt, button, (int)((col * PieceSize + 5) * scale), (int)((row * PieceSize + 5) * scale));
+			return new Point((int)((col * PieceSize + 5) * scale), (int)((row * PieceSize + 5) * scale));
+		}
+
+		static Piece PieceAt(PuzzleInfo puzzleInfo, MouseButtons button, int col, int row, string evt = "MouseDown")
+		{
+			Point point = OnScreen(puzzleInfo, col, row);
+			Mouse(puzzleInfo.pbPuzzleImage, evt, button, point.X, point.Y);
 			return puzzleInfo.Puzzle.Pieces[col][row];
 		}
 
@@ -185,9 +192,8 @@ namespace PuzzleSolver.Tests
 
 		static Color Shown(PuzzleInfo puzzleInfo, int col, int row)
 		{
-			Bitmap shown = (Bitmap)puzzleInfo.pbPuzzleImage.Image;
-			float scale = (float)shown.Width / puzzleInfo.Puzzle.Bitmap.Width;
-			return shown.GetPixel((int)((col * PieceSize + 5) * scale), (int)((row * PieceSize + 5) * scale));
+			Point point = OnScreen(puzzleInfo, col, row);
+			return ((Bitmap)puzzleInfo.pbPuzzleImage.Image).GetPixel(point.X, point.Y);
 		}
 
 		[Fact]
