@@ -1,5 +1,6 @@
 using System;
 using System.Configuration;
+using System.Globalization;
 using System.Reflection;
 
 namespace PuzzleSolver
@@ -25,7 +26,7 @@ namespace PuzzleSolver
 					if ( attribValue != null )
 					{
 						// Covers all basic types. Not nullable types, not generics, and objects that are subclasses of String, maybe more. In that case, another ChangeType is required
-						fi.SetValue(null, Convert.ChangeType(attribValue, fi.FieldType) );
+						fi.SetValue(null, Convert.ChangeType(attribValue, fi.FieldType, CultureInfo.InvariantCulture) );
 					}
 				}
 			}

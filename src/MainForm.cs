@@ -551,7 +551,15 @@ namespace PuzzleSolver
 			if ( fileList != null )
 			{
 				this.searchPieceFilename = fileList.GetValue(0).ToString();
-				bmpSearchPieceOriginal = new System.Drawing.Bitmap(searchPieceFilename);
+				try
+				{
+					bmpSearchPieceOriginal = new System.Drawing.Bitmap(searchPieceFilename);
+				}
+				catch ( Exception ex )
+				{
+					MessageBox.Show(ex.ToString());
+					return;
+				}
 
 				if ( this.chbResetMargins.Checked )
 				{
@@ -582,7 +590,11 @@ namespace PuzzleSolver
 			int j;
 
 			int subdivisions = Int32.Parse(cboSubdivisions.Text);
-			int maxResults = Int32.Parse(cboMaxResults.Text);
+			int maxResults;
+			if ( !Int32.TryParse(cboMaxResults.Text, out maxResults) )
+			{
+				return;
+			}
 
 			// Inicializamos la variable puzzleTones
 			float[][][] puzzleTones = new float[4][][];
@@ -663,6 +675,7 @@ namespace PuzzleSolver
 				this.clippingRectWidth,
 				this.clippingRectHeight
 				);
+			g.Dispose();
 
 			return rbitmap;
 		}
@@ -705,7 +718,9 @@ namespace PuzzleSolver
 					this.clippingRectWidth += difX;
 					this.clippingRectHeight += difY;
 				}
+				Image shown = this.pbSearchPieceOriginal.Image;
 				this.pbSearchPieceOriginal.Image = this.DrawPieceMargins(this.bmpSearchPieceOriginal);
+				shown.Dispose();
 			}
 		}
 
@@ -724,8 +739,8 @@ namespace PuzzleSolver
 			System.Drawing.Rectangle src = new System.Drawing.Rectangle ( 
 				this.clippingRectLeft,
 				this.clippingRectTop,
-				this.clippingRectWidth,
-				this.clippingRectHeight
+				Math.Max(1, this.clippingRectWidth),
+				Math.Max(1, this.clippingRectHeight)
 				);
 
 			System.Drawing.Rectangle dst = new System.Drawing.Rectangle ( 
@@ -739,6 +754,7 @@ namespace PuzzleSolver
 
 			Graphics g = Graphics.FromImage(this.bmpSearchPieceFixed);
 			g.DrawImage(this.bmpSearchPieceOriginal, dst, src, GraphicsUnit.Pixel);
+			g.Dispose();
 
 			this.pbSearchPieceFixed.Image = this.bmpSearchPieceFixed;
 
@@ -821,9 +837,9 @@ namespace PuzzleSolver
 			Piece p = this._pieceInfo.SelectedPiece;
 			System.Drawing.Color pc = this.searchPiece.GetAverageColor(0, 0);
 			System.Drawing.Color c = p.Puzzle.GetAverageColor(p.Column, p.Row);
-			byte a = (byte) ((255.0f * pc.R)/(float)c.R);
-			byte b = (byte) (255.0f *(pc.G)/(float)c.G);
-			byte cc = (byte) (255.0f * (pc.B)/(float)c.B);
+			byte a = (byte) Math.Min(255.0f, (255.0f * pc.R)/(float)c.R);
+			byte b = (byte) Math.Min(255.0f, 255.0f *(pc.G)/(float)c.G);
+			byte cc = (byte) Math.Min(255.0f, 255.0f * (pc.B)/(float)c.B);
 			this._puzzleInfoFilter.SetFilters(a,b,cc);
 		}
 	}

@@ -348,6 +348,10 @@ namespace PuzzleSolver
             }
 
             orig.UnlockBits(bd);
+            if (mask != null)
+            {
+                orig.Dispose();
+            }
         }
     }
 }

@@ -360,7 +360,10 @@ namespace PuzzleSolver
 
                     Graphics g = Graphics.FromImage(ret);
                     g.RotateTransform(rotation * 90);
-                    g.DrawImage(temp, 0, -width);
+                    // Drawn where the turn brings it onto the bitmap: above it for a quarter turn, left of it for three.
+                    g.DrawImage(temp, rotation == 3 ? -height : 0, rotation == 3 ? 0 : -width);
+                    g.Dispose();
+                    temp.Dispose();
                 }
 
                 // Save it for future usage
@@ -449,11 +452,13 @@ namespace PuzzleSolver
 
             Bitmap ret = new Bitmap(src.Width, src.Height);
 
-            Graphics.FromImage(ret).DrawImage(
+            Graphics g = Graphics.FromImage(ret);
+            g.DrawImage(
                 _bitmap, 
                 src,
                 dst,
                 GraphicsUnit.Pixel);
+            g.Dispose();
 
             return ret;
         }

@@ -248,7 +248,21 @@ namespace PuzzleSolver
 		{
 			// Dropping the cached Graphics makes the timer create a new one matching the resized
 			// picture box.
+			if (this.pbPuzzleImageGraphics != null)
+			{
+				this.pbPuzzleImageGraphics.Dispose();
+			}
 			this.pbPuzzleImageGraphics = null;
+
+			// Releases the previous copies, which the picture box must no longer show.
+			pbPuzzleImage.Image = null;
+			if (displayBitmap != null)
+			{
+				displayBitmapGraphics.Dispose();
+				displayBitmap.Dispose();
+				filteredDisplayBitmapGraphics.Dispose();
+				filteredDisplayBitmap.Dispose();
+			}
 
             // Only the longer side of the target is capped, by the screen size less the window
             // margins; the other side follows the puzzle bitmap's aspect ratio.

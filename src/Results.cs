@@ -121,9 +121,9 @@ namespace PuzzleSolver
 		#region public methods
 
 		/// <summary>
-		/// Runs maxResults full scans, each taking the smallest nonzero score among pieces not yet
-		/// found and then zeroing it so it is skipped next time; dif is changed in the caller's
-		/// array. Scores 5, 2 and 9 with maxResults 2 give 2, then 5.
+		/// Runs up to maxResults full scans, each taking the smallest nonzero score among pieces not
+		/// yet found and then zeroing it so it is skipped next time, and stops when none is left;
+		/// dif is changed in the caller's array. Scores 5, 2 and 9 with maxResults 2 give 2, then 5.
 		/// </summary>
 		public void LoadResults(string filename, Piece piece, Puzzle puzzle, float[][] dif, int maxResults)
 		{
@@ -156,6 +156,10 @@ namespace PuzzleSolver
 							column = j;
 						}
 					}
+				}
+				if (minValue == float.MaxValue)
+				{
+					break;
 				}
 				// Zero is the "already taken" marker, which is why the scan ignores zero scores.
 				dif[row][column] = 0;

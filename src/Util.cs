@@ -52,9 +52,10 @@ namespace PuzzleSolver
 			int size = bmpCopy.Width * bmpCopy.Height;
 
 			System.Drawing.Rectangle rect = new Rectangle(0, 0, bmpCopy.Width, bmpCopy.Height);
-			BitmapData bmp1Data = bmp1.LockBits(rect, ImageLockMode.ReadOnly, bmp1.PixelFormat);
-			BitmapData bmp2Data = bmp2.LockBits(rect, ImageLockMode.ReadOnly, bmp2.PixelFormat);
-			BitmapData bmpCopyData = bmpCopy.LockBits(rect, ImageLockMode.ReadOnly, bmpCopy.PixelFormat);
+			// The inputs are read in the new bitmap's format, whatever their own.
+			BitmapData bmp1Data = bmp1.LockBits(rect, ImageLockMode.ReadOnly, bmpCopy.PixelFormat);
+			BitmapData bmp2Data = bmp2.LockBits(rect, ImageLockMode.ReadOnly, bmpCopy.PixelFormat);
+			BitmapData bmpCopyData = bmpCopy.LockBits(rect, ImageLockMode.ReadWrite, bmpCopy.PixelFormat);
 
 
 			IntPtr bmp1Ptr = bmp1Data.Scan0;

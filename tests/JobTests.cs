@@ -79,6 +79,12 @@ namespace PuzzleSolver.Tests
 			Assert.Equal(255, Get<TrackBar>(main, "tkbFalse").Value);
 			Assert.Equal(64, Get<TrackBar>(main, "tkbTrue").Value);
 			Assert.Equal(128, Get<TrackBar>(main, "tkbHidden").Value);
+
+			// Resizing the puzzle window shows new copies of the puzzle and releases the old ones
+			Image shown = main.PuzzleInfo.pbPuzzleImage.Image;
+			main.PuzzleInfo.Width -= 100;
+			Assert.NotSame(shown, main.PuzzleInfo.pbPuzzleImage.Image);
+			Assert.Throws<ArgumentException>(() => shown.Width);
 		}
 
 		[Fact]
@@ -118,15 +124,24 @@ namespace PuzzleSolver.Tests
 			Drop(main, photo);
 			PictureBox box = Get<PictureBox>(main, "pbSearchPieceOriginal");
 
+			Image drawn = box.Image;
 			Mouse(box, "MouseDown", MouseButtons.Left, 150, 150);
 			Mouse(box, "MouseMove", MouseButtons.Left, 170, 180);
 			Mouse(box, "MouseUp", MouseButtons.Left, 170, 180);
 			AssertClippedAt(main, photo, new Rectangle(120, 130, 200, 200));
+			// Each move releases the copy it replaces
+			Assert.Throws<ArgumentException>(() => drawn.Width);
 
 			Mouse(box, "MouseDown", MouseButtons.Right, 170, 180);
 			Mouse(box, "MouseMove", MouseButtons.Right, 150, 150);
 			Mouse(box, "MouseUp", MouseButtons.Right, 150, 150);
 			AssertClippedAt(main, photo, new Rectangle(120, 130, 180, 170));
+
+			// Dragged past its left edge, the rectangle clips a column one pixel wide
+			Mouse(box, "MouseDown", MouseButtons.Right, 150, 150);
+			Mouse(box, "MouseMove", MouseButtons.Right, -100, 150);
+			Mouse(box, "MouseUp", MouseButtons.Right, -100, 150);
+			Assert.Equal(new Size(1, 170), Get<PictureBox>(main, "pbSearchPieceFixed").Image.Size);
 		}
 
 		[Fact]

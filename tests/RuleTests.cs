@@ -8,9 +8,9 @@ namespace PuzzleSolver.Tests
 {
 	public class RuleTests
 	{
-		static Bitmap Filled(int width, int height, Color color)
+		static Bitmap Filled(int width, int height, Color color, PixelFormat format = PixelFormat.Format32bppArgb)
 		{
-			Bitmap bitmap = new Bitmap(width, height);
+			Bitmap bitmap = new Bitmap(width, height, format);
 			using (Graphics g = Graphics.FromImage(bitmap))
 				g.Clear(color);
 			return bitmap;
@@ -83,6 +83,11 @@ namespace PuzzleSolver.Tests
 			Assert.Throws<ArgumentException>(() => Util.BitBlt(a, new Bitmap(2, 3), BitBltOperation.And));
 			Assert.Throws<ArgumentException>(() => Util.BitBlt(a, new Bitmap(2, 2, PixelFormat.Format24bppRgb), BitBltOperation.And));
 			Assert.Throws<ArgumentNullException>(() => Util.BitBlt(a, null, BitBltOperation.And));
+
+			// Inputs of another format are read as 32 bits a pixel
+			Bitmap a24 = Filled(2, 2, Color.FromArgb(0xF0, 0x0F, 0xFF), PixelFormat.Format24bppRgb);
+			Bitmap b24 = Filled(2, 2, Color.FromArgb(0x3C, 0x3C, 0x00), PixelFormat.Format24bppRgb);
+			Assert.Equal(Color.FromArgb(0x30, 0x0C, 0x00).ToArgb(), Util.BitBlt(a24, b24, BitBltOperation.And).GetPixel(1, 1).ToArgb());
 		}
 
 		[Fact]
@@ -100,10 +105,16 @@ namespace PuzzleSolver.Tests
 			Assert.Equal(Color.White.ToArgb(), turned.GetPixel(40, 95).ToArgb());
 			Assert.Equal(Color.Black.ToArgb(), turned.GetPixel(76, 4).ToArgb());
 			Assert.Equal(Color.White.ToArgb(), turned.GetPixel(4, 4).ToArgb());
+
+			// Three quarter turns bring the black corner to the bottom left
+			Bitmap back = puzzle.GetMask(3, 80, 100);
+			Assert.Equal(Color.White.ToArgb(), back.GetPixel(40, 50).ToArgb());
+			Assert.Equal(Color.White.ToArgb(), back.GetPixel(76, 4).ToArgb());
+			Assert.Equal(Color.Black.ToArgb(), back.GetPixel(4, 96).ToArgb());
 		}
 
 		[Fact]
-		public void LoadResultsSkipsZeroScoresAndPiecesThatAreNotFalse()
+		public void LoadResultsSkipsZeroScoresAndPiecesThatAreNotFalseAndStopsWhenNoneIsLeft()
 		{
 			Puzzle puzzle = new Puzzle(new Bitmap(40, 10), "results.png", 4, 1);
 			puzzle.Pieces[3][0].Found = PieceFoundStatus.Hidden;
@@ -111,7 +122,7 @@ namespace PuzzleSolver.Tests
 
 			using (Results results = new Results(null))
 			{
-				results.LoadResults("photo.png", puzzle.Pieces[0][0], puzzle, scores, 2);
+				results.LoadResults("photo.png", puzzle.Pieces[0][0], puzzle, scores, 3);
 				ListView list = ProgramTest.Get<ListView>(results, "lvwResults");
 				Assert.Equal(2, list.Items.Count);
 				Assert.Same(puzzle.Pieces[2][0], list.Items[0].Tag);
