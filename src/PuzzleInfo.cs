@@ -230,9 +230,6 @@ namespace PuzzleSolver
 				String MaskFileName = (string)settings.GetSetting("PieceMaskImageFileName");
 				_puzzle.Mask = new Bitmap(MaskFileName);
 			
-				// Detaches the old image before ResizePictureBox replaces the bitmaps it points
-				// to.
-				pbPuzzleImage.Image = null;
 				ResizePictureBox(puzzleBitmap.Width, puzzleBitmap.Height);	
 			}
 			catch (Exception ex)
