@@ -299,8 +299,8 @@ namespace PuzzleSolver
                                 int s = int.Parse(parts[3]);
                                 curColumn = int.Parse(parts[5]);
                                 curRow = int.Parse(parts[7]);
-                                int col = int.Parse(parts[9]);
-                                int row = int.Parse(parts[11]);
+                                int x = int.Parse(parts[9]);
+                                int y = int.Parse(parts[11]);
                                 parts = val.Split(semicolonSeparator);
 
                                 float valr = float.Parse(parts[0]);
@@ -322,7 +322,7 @@ namespace PuzzleSolver
                                     }
                                 }
 
-                                p.Tones[r][s][col][row] = new Tone(valr, valg, valb);
+                                p.Tones[r][s][x][y] = new Tone(valr, valg, valb);
                             }
                             break;
                     }

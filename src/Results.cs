@@ -152,8 +152,8 @@ namespace PuzzleSolver
 						if (puzzle.Pieces[i][j].Found == PieceFoundStatus.False && value != 0 && value < minValue)
 						{
 							minValue = value;
-							row = i;
-							column = j;
+							column = i;
+							row = j;
 						}
 					}
 				}
@@ -162,12 +162,12 @@ namespace PuzzleSolver
 					break;
 				}
 				// Zero is the "already taken" marker, which is why the scan ignores zero scores.
-				dif[row][column] = 0;
-				this.imageList.Images.Add(puzzle.Pieces[row][column].Bitmap);
+				dif[column][row] = 0;
+				this.imageList.Images.Add(puzzle.Pieces[column][row].Bitmap);
 				// Image index k matches the kth image just added to imageList, tying the item to
 				// its thumbnail.
-				ListViewItem lviItem = new ListViewItem(row + "," + column, k);
-				lviItem.Tag = puzzle.Pieces[row][column];
+				ListViewItem lviItem = new ListViewItem(column + "," + row, k);
+				lviItem.Tag = puzzle.Pieces[column][row];
 				this.lvwResults.Items.Add(lviItem);
 			}
 		}
