@@ -94,7 +94,7 @@ namespace PuzzleSolver
 			InitializeComponent();
 
 
-			for ( int i = 1; i <= 10; i++ )
+			for ( int i = 1; i <= Piece.MaxSubdivisions; i++ )
 			{
 				cboSubdivisions.Items.Add(i);
 			}
@@ -455,16 +455,13 @@ namespace PuzzleSolver
 			if ( this.chkShow.Checked )
 			{
 				Puzzle puzzle = this.PuzzleInfo.Puzzle;
-				Bitmap puzzleBitmap = (Bitmap) this.PuzzleInfo.pbPuzzleImage.Image;
 
 				int horizontalPieces = puzzle.HorizontalPieces;
 				int verticalPieces = puzzle.VerticalPieces;
 				for ( int cw = 0; cw < 2; cw++ )
 				{
-					int subdivision = subdivisions;
-
-					Bitmap bmpSubdivision = new Bitmap(horizontalPieces * subdivision, verticalPieces * subdivision);
-					Rectangle rect = new Rectangle(0, 0, horizontalPieces * subdivision, verticalPieces * subdivision);
+					Bitmap bmpSubdivision = new Bitmap(horizontalPieces * subdivisions, verticalPieces * subdivisions);
+					Rectangle rect = new Rectangle(0, 0, horizontalPieces * subdivisions, verticalPieces * subdivisions);
 
 					BitmapData bmpSubdivisionData = bmpSubdivision.LockBits (
 						rect, 
@@ -484,7 +481,7 @@ namespace PuzzleSolver
 					{
 						throw new Exception("Formato de pixel no reconocido.");
 					}
-					int byteCountToAllocate = horizontalPieces * subdivision * verticalPieces * subdivision * bytesPerPixel;
+					int byteCountToAllocate = horizontalPieces * subdivisions * verticalPieces * subdivisions * bytesPerPixel;
 					byte[] rgbValues = new byte[byteCountToAllocate];
 
 					for ( int h = 0; h < verticalPieces; h++ )
@@ -492,14 +489,14 @@ namespace PuzzleSolver
 						for ( int w = 0; w < horizontalPieces; w++ )
 						{
 							Piece piece = puzzle.Pieces[w][h];
-							if ( piece.Tones[cw][subdivision] != null )
+							if ( piece.Tones[cw][subdivisions] != null )
 							{
-								for ( int y = 0; y < subdivision; y++ )
+								for ( int y = 0; y < subdivisions; y++ )
 								{
-									for ( int x = 0; x < subdivision; x++ )
+									for ( int x = 0; x < subdivisions; x++ )
 									{
-										Tone tone = piece.Tones[cw][subdivision][x][y];
-										int rgbValuesOffset = ((h * horizontalPieces * subdivision * subdivision) + (y * horizontalPieces * subdivision) + (w * subdivision) + x) * bytesPerPixel;
+										Tone tone = piece.Tones[cw][subdivisions][x][y];
+										int rgbValuesOffset = ((h * horizontalPieces * subdivisions * subdivisions) + (y * horizontalPieces * subdivisions) + (w * subdivisions) + x) * bytesPerPixel;
 										rgbValues[rgbValuesOffset] = (byte) tone.R;
 										rgbValues[rgbValuesOffset + 1] = (byte) tone.G;
 										rgbValues[rgbValuesOffset + 2] = (byte) tone.B;
@@ -528,7 +525,7 @@ namespace PuzzleSolver
 					Form f = new Form();
 					f.Width = pictureBox.Width + 8;
 					f.Height = pictureBox.Height + 32;
-					f.Text = subdivision.ToString();
+					f.Text = subdivisions.ToString();
 					f.Controls.Add(pictureBox);
 					f.Show();
 				}
@@ -566,8 +563,7 @@ namespace PuzzleSolver
 					this.ResetMargins();
 				}
 
-				Bitmap puzzleBitmap = (Bitmap) bmpSearchPieceOriginal;
-				this.pbSearchPieceOriginal.Image = this.DrawPieceMargins(puzzleBitmap);
+				this.pbSearchPieceOriginal.Image = this.DrawPieceMargins(bmpSearchPieceOriginal);
 
 				this.ClipSearchPiece();
 
@@ -833,14 +829,13 @@ namespace PuzzleSolver
 				return;
 			}
 
-			Piece peraux = this.searchPiece.Pieces[0][0];
 			Piece p = this._pieceInfo.SelectedPiece;
 			System.Drawing.Color pc = this.searchPiece.GetAverageColor(0, 0);
 			System.Drawing.Color c = p.Puzzle.GetAverageColor(p.Column, p.Row);
-			byte a = (byte) Math.Min(255.0f, (255.0f * pc.R)/(float)c.R);
-			byte b = (byte) Math.Min(255.0f, 255.0f *(pc.G)/(float)c.G);
-			byte cc = (byte) Math.Min(255.0f, 255.0f * (pc.B)/(float)c.B);
-			this._puzzleInfoFilter.SetFilters(a,b,cc);
+			byte red = (byte) Math.Min(255.0f, (255.0f * pc.R)/c.R);
+			byte green = (byte) Math.Min(255.0f, 255.0f *(pc.G)/c.G);
+			byte blue = (byte) Math.Min(255.0f, 255.0f * (pc.B)/c.B);
+			this._puzzleInfoFilter.SetFilters(red,green,blue);
 		}
 	}
 }
