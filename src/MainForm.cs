@@ -458,7 +458,7 @@ namespace PuzzleSolver
 
 				int horizontalPieces = puzzle.HorizontalPieces;
 				int verticalPieces = puzzle.VerticalPieces;
-				for ( int cw = 0; cw < 2; cw++ )
+				for ( int cw = 0; cw < Piece.MaxMaskRotations; cw++ )
 				{
 					Bitmap bmpSubdivision = new Bitmap(horizontalPieces * subdivisions, verticalPieces * subdivisions);
 					Rectangle rect = new Rectangle(0, 0, horizontalPieces * subdivisions, verticalPieces * subdivisions);

@@ -84,8 +84,8 @@ namespace PuzzleSolver
             _row = Row;
 
             // Makes array
-            _tones = new Tone[2][][][];
-            for (int i = 0; i < 2; ++i)
+            _tones = new Tone[MaxMaskRotations][][][];
+            for (int i = 0; i < MaxMaskRotations; ++i)
             {
                 _tones[i] = new Tone[MaxSubdivisions + 1][][];
             }
@@ -102,10 +102,10 @@ namespace PuzzleSolver
             p._found = _found;
 
             // Make Tones array
-            p._tones = new Tone[2][][][];
+            p._tones = new Tone[MaxMaskRotations][][][];
 
             // Calculate tones that does not exist and copy them to the new clone
-            for (int i = 0; i < 2; ++i)
+            for (int i = 0; i < MaxMaskRotations; ++i)
             {
                 for (int s = 1; s <= MaxSubdivisions; ++s)
                 {
@@ -117,7 +117,7 @@ namespace PuzzleSolver
             }
 
             // Compute the clone tones
-            for (int i = 0; i < 2; ++i)
+            for (int i = 0; i < MaxMaskRotations; ++i)
             {
                 p._tones[i] = new Tone[MaxSubdivisions + 1][][];
                 for (int s = 1; s <= MaxSubdivisions; ++s)
@@ -198,7 +198,7 @@ namespace PuzzleSolver
             }
 
             // Only 2 rotations allowed
-            if (rotation >= 2)
+            if (rotation >= MaxMaskRotations)
             {
                 rotation = 0;
             }

@@ -165,7 +165,7 @@ namespace PuzzleSolver
                 {
                     for (int row = 0; row < _verticalPieces; ++row)
                     {
-                        for (int r = 0; r < 2; ++r)
+                        for (int r = 0; r < Piece.MaxMaskRotations; ++r)
                         {
                             for (int s = 1; s <= Piece.MaxSubdivisions; ++s)
                             {
@@ -501,7 +501,7 @@ namespace PuzzleSolver
             // Least efficient way: calculate tones like if we were counting
             // to infinity on a motherf**king bridge
 
-            for (int rotation = 0; rotation < 2; ++rotation)
+            for (int rotation = 0; rotation < Piece.MaxMaskRotations; ++rotation)
             {
                 for (int col = 0; col < _horizontalPieces; ++col)
                 {
