@@ -17,7 +17,7 @@ namespace PuzzleSolver
 	using System.ComponentModel;
 	using System.Windows.Forms;
 
-	public class PuzzleInfo : global::System.Windows.Forms.Form
+	public class PuzzleInfo : System.Windows.Forms.Form
 	{
 		/// <summary>
 		/// Holds the stored puzzle settings as static fields registered through InitClass;

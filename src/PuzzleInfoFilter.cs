@@ -12,7 +12,7 @@ namespace PuzzleSolver
 	/// <summary>
 	/// Summary description for PuzzleInfoFilter.
 	/// </summary>
-	public class PuzzleInfoFilter : global::System.Windows.Forms.Form
+	public class PuzzleInfoFilter : System.Windows.Forms.Form
 	{
 		private PuzzleInfo _puzzleInfo;
 		private MainForm _mainForm;

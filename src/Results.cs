@@ -10,7 +10,7 @@ namespace PuzzleSolver
 	using System.Drawing;
 	using System.Windows.Forms;
 
-	public class Results : global::System.Windows.Forms.Form
+	public class Results : System.Windows.Forms.Form
 	{
 		private System.Windows.Forms.ImageList imageList;
 		private System.Windows.Forms.ListView lvwResults;
